@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using ClosedXML.Excel;
+
+namespace Fensario.Core;
+
+/// <summary>
+/// Копия ФО-2 (ОП-2): в колонку цены подставляются ссылки на текущие цены справочника
+/// (или сами цены, если они встраиваются), с учётом поправочного коэффициента.
+///
+/// МАТЕРИАЛЫ: позиции, сопоставленные справочнику с группой «Материалы», собираются
+/// через <see cref="MaterialsCollector"/>; несопоставленные материалы идут туда же с категорией «МАТ».
+/// </summary>
+public static class Fo2Filler
+{
+    /// <summary>Первая строка данных шаблона: после строки нумерации «1 2 3», иначе строка «Раздел», иначе 15.</summary>
+    private static int DataStart(IXLWorksheet f2, int last)
+    {
+        // The numbering row "1 2 3" wins over a "Раздел" row; data begins on the row after it.
+        for (int r = 1; r <= last; r++)
+            if (Cells.S(f2.Cell(r, 1)) == "1" && Cells.S(f2.Cell(r, 2)) == "2" && Cells.S(f2.Cell(r, 3)) == "3") return r + 1;
+        // A "Раздел" row is itself returned as the first data row, unlike the numbering row.
+        for (int r = 1; r <= last; r++)
+            if (Cells.S(f2.Cell(r, 1)).ToUpperInvariant().StartsWith("РАЗДЕЛ") || Cells.S(f2.Cell(r, 3)).ToUpperInvariant().StartsWith("РАЗДЕЛ")) return r;
+        return 15;
+    }
+
+    private struct FillContext
+    {
+        public PriceIndex? prices;
+        public IXLWorksheet f2;
+        public GenerateReport rep;
+        public GenerateOptions opt;
+        public List<CellEdit> edits;
+        public MaterialsCollector? mats;
+        public string sheetRef;
+        public string pendingC;
+        public string pendingB;
+        public string pendingD;
+        public int pendingHdr;
+        public bool pendingIsScena;
+        public int kidsFirst;
+        public int kidsLast;
+        public Dictionary<int, (int Lo, bool Multi)> volumeRows;
+    }
+
+    /// <summary>
+    /// Returns true when the row has a price, either matched in the reference list or, without a
+    /// list, already present in G.
+    /// </summary>
+    private static bool ApplyPrice(int r, string code, string name, string unit, int qtyCol, ref FillContext a)
+    {
+        // Без справочника: строка считается разрешённой, если цена (G) уже заполнена.
+        if (a.prices is null)
+        {
+            bool linked = !a.f2.Cell(r, 7).IsEmpty();
+            if (!linked) a.rep.Unmatched.Add(new UnmatchedRow(r, code, name, unit));
+            return linked;
+        }
+        PriceHit hit = a.prices.Resolve(code, name, unit, out MatchInfo info);
+        if (hit is not null)
+        {
+            double applied = hit.Factor;
+            // A factor of exactly 1 gives a bare reference; otherwise the reference is multiplied,
+            // e.g. factor 1.2 gives "ref*1.2".
+            string cellF = Money.Round(applied == 1.0
+                ? a.prices.Layout.PriceRef(hit.Row)
+                : a.prices.Layout.PriceRef(hit.Row) + "*" + Units.Inv(applied));
+            // Встроенные цены — число (цена × коэфф.), иначе формула-ссылка на справочник.
+            if (a.opt.EmbedPrices)
+                a.edits.Add(new CellEdit(r, 7, null, Money.Round(a.prices.PriceAt(hit.Row) * applied), false, true, null));
+            else a.edits.Add(new CellEdit(r, 7, cellF, null, false, true, null));
+            if (info.Want == ResGroup.Material)
+            {
+                // Absolute reference to the quantity cell on this sheet, e.g. qtyCol 6 and row 20
+                // give sheetRef + "$F$20".
+                string qtyRef = a.sheetRef + "$" + OpenXmlSurgeon.ColName(qtyCol) + "$" + r;
+                a.mats?.Add(a.prices.CategoryAt(hit.Row), code, name, unit, qtyRef, applied, hit.Row,
+                    a.opt.EmbedPrices ? null : cellF,
+                    a.opt.EmbedPrices ? Money.Round(a.prices.PriceAt(hit.Row) * applied) : (double?)null);
+            }
+            if (hit.Fit != UnitFit.Direct)
+                a.rep.UnitNotes.Add(new UnitNote(r, name, Units.Norm(unit), a.prices.UnitAt(hit.Row), applied, hit.Fit));
+            if (info.GroupMismatch) a.rep.GroupNotes.Add(new GroupNote(r, name, Units.Norm(unit), info.Want, info.Got, hit.Row));
+            if (info.CodelessAmbiguous) a.rep.CodelessNotes.Add(new CodelessNote(r, name, Units.Norm(unit), hit.Row, info.Candidates));
+            string? ln = info.LooseFrom;
+            if (ln is not null) a.rep.NameNotes.Add(new NameNote(r, name, ln, hit.Row));
+            return true;
+        }
+
+        // Не сопоставлено справочнику: пометка ND в цене, H пересчитывается;
+        // материал попадает в сбор без цены.
+        a.edits.Add(new CellEdit(r, 7, null, null, false, false, "ND", true));
+        a.edits.Add(new CellEdit(r, 8, null, null, true, false)); // H = F × G
+        // Quantity-only lines are kept out of the materials list even when they belong to the
+        // material group.
+        if (info.Want == ResGroup.Material && !Cells.IsQuantityOnly(name))
+            a.mats?.Add("МАТ", code, name, unit, a.sheetRef + "$" + OpenXmlSurgeon.ColName(qtyCol) + "$" + r, 1, 0, null, null);
+        a.rep.Unmatched.Add(new UnmatchedRow(r, code, name, unit));
+        return false;
+    }
+}

@@ -27,7 +27,7 @@ public sealed class LicenseManager
     {
         _machineKey = MachineId.Current;
         // A store failure is kept rather than thrown, so the app still starts and every call
-        // reports StoreUnavailable with the message.
+        // reports Error with the message.
         try { _store = new LicenseStore(_machineKey, dbPath); }
         catch (Exception e) { _openError = e.Message; }
     }
@@ -54,7 +54,7 @@ public sealed class LicenseManager
     {
         if (_store is null)
         {
-            return new LicenseState(LicenseStatus.StoreUnavailable, 0, null, _machineKey,
+            return new LicenseState(LicenseStatus.Error, 0, null, _machineKey,
                                     LicenseFault.StoreError, _openError ?? "", 0, null);
         }
 
@@ -68,7 +68,7 @@ public sealed class LicenseManager
         if (key is not null && key.Length > 0)
         {
             if (!LicenseKey.TryValidate(key, _machineKey, out var info, out var fault))
-                return new LicenseState(LicenseStatus.InvalidKey, 0, null, _machineKey,
+                return new LicenseState(LicenseStatus.Tampered, 0, null, _machineKey,
                                         fault, "", 0, null);
             // The clock is checked only on the key path; a rollback or damaged last_seen record
             // blocks even a valid key.
@@ -94,7 +94,7 @@ public sealed class LicenseManager
                 int kremain = Math.Max(0, docs - kused);
                 if (kremain <= 0)
                 {
-                    return new LicenseState(LicenseStatus.QuotaExhausted, 0, null, _machineKey,
+                    return new LicenseState(LicenseStatus.QuotaSpent, 0, null, _machineKey,
                                             LicenseFault.QuotaSpent, "", 0, docs);
                 }
                 return new LicenseState(LicenseStatus.Licensed, int.MaxValue, null, _machineKey,
@@ -148,7 +148,7 @@ public sealed class LicenseManager
         int remaining = Math.Max(0, TrialRuns - used);
         if (remaining <= 0)
         {
-            return new LicenseState(LicenseStatus.Expired, 0, null, _machineKey, LicenseFault.None, "", 0, null);
+            return new LicenseState(LicenseStatus.TrialExpired, 0, null, _machineKey, LicenseFault.None, "", 0, null);
         }
 
         return new LicenseState(LicenseStatus.Trial, 0, null, _machineKey, LicenseFault.None, "", remaining, null);
@@ -161,15 +161,15 @@ public sealed class LicenseManager
     {
         if (_store is null)
         {
-            return new LicenseState(LicenseStatus.StoreUnavailable, 0, null, _machineKey,
+            return new LicenseState(LicenseStatus.Error, 0, null, _machineKey,
                                     LicenseFault.StoreError, _openError ?? "", 0, null);
         }
 
-        // An invalid key leaves any stored key unchanged and reports the fault under Expired
+        // An invalid key leaves any stored key unchanged and reports the fault under TrialExpired
         // status.
         if (!LicenseKey.TryValidate(key ?? "", _machineKey, out var info, out var fault))
         {
-            return new LicenseState(LicenseStatus.Expired, 0, null, _machineKey, fault, "", 0, null);
+            return new LicenseState(LicenseStatus.TrialExpired, 0, null, _machineKey, fault, "", 0, null);
         }
 
         // Muddati o‘tgan kalit saqlanmaydi.

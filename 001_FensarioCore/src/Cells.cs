@@ -44,6 +44,9 @@ public static class Cells
         return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? d : null;
     }
 
+    /// <summary>A text cell that holds a number, such as "12,5" typed as text.</summary>
+    public static bool IsTextNumber(IXLCell c) => c.DataType == XLDataType.Text && Num(c) is not null;
+
     /// <summary>
     /// Name normalization for comparing resource names: uppercased in the
     /// invariant culture, letters and digits only, Latin look-alikes folded

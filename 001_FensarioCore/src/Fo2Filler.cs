@@ -13,6 +13,102 @@ namespace Fensario.Core;
 /// </summary>
 public static class Fo2Filler
 {
+    /// <summary>
+    /// План заполнения существующего Ф2: цены в G, суммы в H. Целый № — работа (сценарий, если код
+    /// «СЦЕНА»), дробный — ресурс работы над ним, любая другая строка с текстом закрывает работу.
+    /// Без справочника (<paramref name="prices"/> = null) цены G остаются, ставятся только формулы.
+    /// </summary>
+    public static List<CellEdit> Plan(IXLWorksheet f2, PriceIndex? prices, GenerateOptions opt, GenerateReport rep,
+        MaterialsCollector? mats, List<(int r1, int c1, int r2, int c2)> merges)
+    {
+        int last = f2.LastRowUsed()?.RowNumber() ?? 0;
+        var a = new FillContext
+        {
+            prices = prices, f2 = f2, rep = rep, opt = opt, edits = new(), mats = mats,
+            sheetRef = MaterialsCollector.SheetRef(f2.Name), pendingB = "", pendingC = "", pendingD = "",
+            volumeRows = new(),
+        };
+        for (int r = DataStart(f2, last); r <= last; r++)
+        {
+            string no = Cells.S(f2.Cell(r, 1)), code = Cells.S(f2.Cell(r, 2));
+            string name = Cells.S(f2.Cell(r, 3)), unit = Cells.S(f2.Cell(r, 4));
+            if (Cells.IsInt(no))
+            {
+                CloseWork(ref a);
+                rep.Works++;
+                a.pendingHdr = r; a.pendingB = code; a.pendingC = name; a.pendingD = unit;
+                a.pendingIsScena = Cells.IsScena(code);
+            }
+            else if (Cells.IsDec(no))
+            {
+                rep.ResourceLines++;
+                // Количество ресурса — F, а если F пусто — E.
+                int qtyCol = Cells.Num(f2.Cell(r, 6)) is null ? 5 : 6;
+                if (PriceLine(r, code, name, unit, qtyCol, ref a))
+                    a.edits.Add(new CellEdit(r, 8, $"G{r}*{OpenXmlSurgeon.ColName(qtyCol)}{r}", Amount: true));
+                if (a.pendingHdr != 0)
+                {
+                    if (a.kidsFirst == 0) a.kidsFirst = r;
+                    a.kidsLast = r;
+                }
+            }
+            else if (no.Length > 0 || name.Length > 0) CloseWork(ref a);
+        }
+        CloseWork(ref a);
+        rep.FilledExisting = prices is not null;
+        rep.RowsWritten = a.edits.Select(e => e.Row).Distinct().Count();
+        Periods.ExpandFill(f2, a.edits, a.volumeRows, Cells.ColumnNumberRow(f2), opt, merges);
+        return a.edits;
+    }
+
+    /// <summary>
+    /// Закрывает открытую работу: работа с ресурсами — сумма их H и цена H/объём; работа без
+    /// ресурсов и сценарий — своя цена × объём. Объём — E, а если E пусто — F; числа в обоих или
+    /// ни в одном — замечание и сумма 0.
+    /// </summary>
+    private static void CloseWork(ref FillContext a)
+    {
+        int r = a.pendingHdr;
+        if (r == 0) return;
+        bool sums = !a.pendingIsScena && a.kidsFirst > 0;
+        bool inE = Cells.Num(a.f2.Cell(r, 5)) is not null, inF = Cells.Num(a.f2.Cell(r, 6)) is not null;
+        int vol = inE == inF ? 0 : inE ? 5 : 6;
+        string v = OpenXmlSurgeon.ColName(vol);
+        if (vol == 0)
+        {
+            a.rep.VolumeNotes.Add(new VolumeNote(r, a.pendingC, inE));
+            if (!sums) PriceLine(r, a.pendingB, a.pendingC, a.pendingD, 5, ref a);
+            a.edits.Add(new CellEdit(r, 8, null, 0, Amount: true));
+        }
+        else if (sums)
+        {
+            a.edits.Add(new CellEdit(r, 8, $"SUM(H{a.kidsFirst}:H{a.kidsLast})", Amount: true));
+            a.edits.Add(new CellEdit(r, 7, $"IF({v}{r}=0,\"\",{Money.Round($"H{r}/{v}{r}")})", Amount: true));
+            a.volumeRows[r] = (vol, true);
+        }
+        else
+        {
+            if (PriceLine(r, a.pendingB, a.pendingC, a.pendingD, vol, ref a))
+                a.edits.Add(new CellEdit(r, 8, $"G{r}*{v}{r}", Amount: true));
+            a.volumeRows[r] = (vol, false);
+        }
+        a.pendingHdr = 0; a.kidsFirst = 0; a.kidsLast = 0; a.pendingIsScena = false;
+    }
+
+    /// <summary>
+    /// Цена одной строки. Строка, которой нет в справочнике, но с числом в G, сохраняет свою цену
+    /// и попадает в PricedInFormOnly; остальные цены ставит <see cref="ApplyPrice"/>.
+    /// </summary>
+    private static bool PriceLine(int r, string code, string name, string unit, int qtyCol, ref FillContext a)
+    {
+        if (a.prices is not null && Cells.Num(a.f2.Cell(r, 7)) is not null && a.prices.Resolve(code, name, unit, out _) is null)
+        {
+            a.rep.PricedInFormOnly.Add(new UnmatchedRow(r, code, name, unit));
+            return true;
+        }
+        return ApplyPrice(r, code, name, unit, qtyCol, ref a);
+    }
+
     /// <summary>Первая строка данных шаблона: после строки нумерации «1 2 3», иначе строка «Раздел», иначе 15.</summary>
     private static int DataStart(IXLWorksheet f2, int last)
     {

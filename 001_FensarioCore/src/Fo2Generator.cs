@@ -114,9 +114,9 @@ public static class Fo2Generator
                         {
                             var els = LrvParser.Parse(lrv, out var skipped);
                             rep.SkippedNumbered = skipped;
-                            // A new sheet needs at least one Item, Test or Object element;
+                            // A new sheet needs at least one Work, Scena or Resource element;
                             // headings alone give an error.
-                            if (!els.Any(e => e.Kind is ElKind.Item or ElKind.Test or ElKind.Object))
+                            if (!els.Any(e => e.Kind is ElKind.Work or ElKind.Scena or ElKind.Resource))
                             {
                                 rep.Error = Loc.T("ErrNoWorks");
                                 return rep;

@@ -99,7 +99,7 @@ public static class Fo2Writer
             pr.Cells.Add(new PlanCell(2, null, null, el.B));
             pr.Cells.Add(new PlanCell(3, null, null, el.C));
             pr.Cells.Add(new PlanCell(4, null, null, el.D));
-            if (el.E is { } vol) pr.Cells.Add(new PlanCell(5, null, vol, null, IsFormula: true));
+            if (el.E is { } vol) pr.Cells.Add(new PlanCell(5, null, vol, null, Amount: true));
         }
 
         void VolumeRow(PlanRow pr, LrvEl el) => pr.VolumeCol = el.E is not null ? 5 : 0;
@@ -120,9 +120,9 @@ public static class Fo2Writer
                 // The chapter total sums only the Resource rows that followed this header, so H is
                 // filled only when at least one such row was seen.
                 pendingRow.Cells.Add(new PlanCell(8,
-                    $"SUM(H{kidsFirst}:H{kidsLast})", IsFormula: true));
+                    $"SUM(H{kidsFirst}:H{kidsLast})", Amount: true));
                 pendingRow.Cells.Add(new PlanCell(7,
-                    $"IF({hL}=0,\"\",{Money.Round($"H{pendingHdr}/{hL}")})", IsFormula: true));
+                    $"IF({hL}=0,\"\",{Money.Round($"H{pendingHdr}/{hL}")})", Amount: true));
                 pendingRow.PeriodsBlank = true;   // container sum has no meaningful per-unit Факт split
             }
             else if (pendingEl is not null)
@@ -131,7 +131,7 @@ public static class Fo2Writer
                 // A header with no Resource children is priced like a Scena line: its own price in
                 // G and G times E in H.
                 if (EmitEstimate(pendingRow, pendingHdr, h.B, h.C, h.D, h.SourceRow, 5))
-                    pendingRow.Cells.Add(new PlanCell(8, $"G{pendingHdr}*E{pendingHdr}", IsFormula: true));
+                    pendingRow.Cells.Add(new PlanCell(8, $"G{pendingHdr}*E{pendingHdr}", Amount: true));
             }
             // All container state is cleared together, so a second call with no open header
             // returns at once and cannot write a total twice.
@@ -175,7 +175,7 @@ public static class Fo2Writer
                     Abcde(scenaRow, el);
                     VolumeRow(scenaRow, el);
                     if (EmitEstimate(scenaRow, row, el.B, el.C, el.D, el.SourceRow, 5))
-                        scenaRow.Cells.Add(new PlanCell(8, $"G{row}*E{row}", IsFormula: true));
+                        scenaRow.Cells.Add(new PlanCell(8, $"G{row}*E{row}", Amount: true));
                     row++;
                     break;
                 case ElKind.Resource:
@@ -190,15 +190,15 @@ public static class Fo2Writer
                         // The amount is the row's own norm times the header volume, anchored with
                         // $ so the reference stays on the header row; e.g. a norm of 0.5 under a
                         // volume of 40 gives F = 20.
-                        rr.Cells.Add(new PlanCell(6, $"E{row}*$E${pendingHdr}", IsFormula: true));
+                        rr.Cells.Add(new PlanCell(6, $"E{row}*$E${pendingHdr}", Amount: true));
                         // kidsFirst is set once per container and kidsLast follows every Resource
                         // row, so the SUM range covers exactly the contiguous child block.
                         if (kidsFirst == 0) kidsFirst = row;
                         kidsLast = row;
                     }
-                    else rr.Cells.Add(new PlanCell(6, $"E{row}", IsFormula: true));
+                    else rr.Cells.Add(new PlanCell(6, $"E{row}", Amount: true));
                     if (EmitEstimate(rr, row, el.B, el.C, el.D, el.SourceRow, 6))
-                        rr.Cells.Add(new PlanCell(8, $"G{row}*F{row}", IsFormula: true));
+                        rr.Cells.Add(new PlanCell(8, $"G{row}*F{row}", Amount: true));
                     row++;
                     break;
             }
@@ -245,7 +245,7 @@ public static class Fo2Writer
                 if (opt.EmbedPrices)    // P1 stretch: converted price value (no cross-sheet ref)
                     pr.Cells.Add(new PlanCell(7, null, Money.Round(prices.PriceAt(hit.Row) * hit.Factor)));
                 else                    // div-0 guard (#2237): empty spoke (0/2 sheets) → IFERROR(...,0)
-                    pr.Cells.Add(new PlanCell(7, spoke, IsFormula: true));
+                    pr.Cells.Add(new PlanCell(7, spoke, Amount: true));
                 // The category written to J is what the summary SUMIFs read, so an unknown
                 // category leaves the line out of every summary total.
                 pr.Cells.Add(new PlanCell(Jcol, null, null, prices.CategoryAt(hit.Row)));   // J category tag for the свод SUMIFs (#5056)
@@ -256,13 +256,13 @@ public static class Fo2Writer
                               hit.Factor, hit.Row,
                            opt.EmbedPrices ? null : spoke,   // 5 xs: CSV cells round-trip spoke-free (cached since 5 x8, #3847)
                            opt.EmbedPrices ? Money.Round(prices.PriceAt(hit.Row) * hit.Factor) : null);
-                if (hit.Fit != FitKind.Exact) rep.UnitNotes.Add(new UnitNote(r, name, Units.Norm(unit), prices.UnitAt(hit.Row), hit.Factor, hit.Fit));
+                if (hit.Fit != UnitFit.Direct) rep.UnitNotes.Add(new UnitNote(r, name, Units.Norm(unit), prices.UnitAt(hit.Row), hit.Factor, hit.Fit));
                 if (info.GroupMismatch) rep.GroupNotes.Add(new GroupNote(lrvRow, name, Units.Norm(unit), info.Want, info.Got, hit.Row));
                 if (info.CodelessAmbiguous) rep.CodelessNotes.Add(new CodelessNote(lrvRow, name, Units.Norm(unit), hit.Row, info.Candidates));
                 if (info.LooseFrom is { } from) rep.NameNotes.Add(new NameNote(lrvRow, name, from, hit.Row));
                 return true;
             }
-            pr.Cells.Add(new PlanCell(7, null, null, "ND", IsZero: true));
+            pr.Cells.Add(new PlanCell(7, null, null, "ND", Alert: true));
             // An unmatched line still gets a J tag taken from the expected resource group, so its
             // category is known even though it has no price.
             pr.Cells.Add(new PlanCell(Jcol, null, null, info.Want == ResGroup.Labour ? "ТРУД" : info.Want == ResGroup.Machines ? "МАШ" : "МАТ"));
@@ -306,7 +306,7 @@ public static class Fo2Writer
             pr.Cells.Add(new PlanCell(3, null, null, c));
             pr.Cells.Add(new PlanCell(4, null, null, d));
             if (e is not null) pr.Cells.Add(new PlanCell(5, null, e));
-            if (hFormula is not null) pr.Cells.Add(new PlanCell(8, hFormula(r), IsFormula: true));
+            if (hFormula is not null) pr.Cells.Add(new PlanCell(8, hFormula(r), Amount: true));
             return r;
         }
         string F(string cat) => $"SUMIF({J},\"{cat}\",{SumH})";

@@ -87,18 +87,18 @@ public static class IssueLog
 
         foreach (var g in rep.GroupNotes)
             items.Add(new Item(g.Row, Loc.T("KindGroup"),
-                new[] { (Loc.T("FldName"), g.Name), (Loc.T("FldUnit"), g.Unit), (Loc.T(""), g.RsRow.ToString()) },
+                new[] { (Loc.T("FldName"), g.Name), (Loc.T("FldUnit"), g.Unit), (Loc.T("FldRsRow"), g.RsRow.ToString()) },
                 Loc.T("ReasonGroup", PriceIndex.GroupName(g.Want), PriceIndex.GroupName(g.Got))));
 
         foreach (var c in rep.CodelessNotes)
             items.Add(new Item(c.Row, Loc.T("KindCodeless"),
-                new[] { (Loc.T("FldName"), c.Name), (Loc.T("FldUnit"), c.Unit), (Loc.T(""), c.RsRow.ToString()),
+                new[] { (Loc.T("FldName"), c.Name), (Loc.T("FldUnit"), c.Unit), (Loc.T("FldRsRow"), c.RsRow.ToString()),
                         (Loc.T("FldCandidates"), c.Candidates.ToString()) },
                 Loc.T("ReasonCodeless", c.Candidates, c.RsRow)));
 
         foreach (var n in rep.NameNotes)
             items.Add(new Item(n.Row, Loc.T("KindLooseName"),
-                new[] { (Loc.T("FldName"), n.Name), (Loc.T("FldPriceName"), n.PriceName), (Loc.T(""), n.RsRow.ToString()) },
+                new[] { (Loc.T("FldName"), n.Name), (Loc.T("FldPriceName"), n.PriceName), (Loc.T("FldRsRow"), n.RsRow.ToString()) },
                 Loc.T("ReasonLooseName", n.PriceName, n.RsRow)));
 
         foreach (var p in rep.PricedInFormOnly)

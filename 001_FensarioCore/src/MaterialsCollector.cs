@@ -89,7 +89,7 @@ public sealed class MaterialsCollector
             // first-insertion order.
             var grp = _order.Where(e => e.Category == sec.Cat).ToList();
             if (grp.Count == 0) continue;
-            plan.Rows.Add(new MatPlanRow(rr, MatKind.CatTitle, new() { new MatCell(3, sec.Title) })); rr++;
+            plan.Rows.Add(new MatPlanRow(rr, MatKind.Section, new() { new MatCell(3, sec.Title) })); rr++;
             int firstItem = rr;
             // An entry whose formula splits into several parts takes several numbered rows, each
             // carrying the same code, name and price.

@@ -306,6 +306,49 @@ public static class OpenXmlSurgeon
         FinishWorkbook(wbp);
     }
 
+    /// <summary>
+    /// Add the materials register as a new sheet: each plan row's cells (text, formula, number)
+    /// styled by <see cref="StyleFor"/>, readable column widths. The sheet is named after
+    /// <c>plan.SheetName</c>, or a free variant when the book already has that name.
+    /// </summary>
+    /// <returns>The name the sheet got.</returns>
+    public static string CreateMaterialsSheet(string path, MaterialsSheetPlan plan)
+    {
+        using SpreadsheetDocument doc = SpreadsheetDocument.Open(path, isEditable: true);
+        WorkbookPart wbp = doc.WorkbookPart ?? throw new InvalidOperationException("WorkbookPart yo'q.");
+        MatStyles st = EnsureMaterialStyles(wbp);
+
+        var sheetData = new SheetData();
+        foreach (MatPlanRow mr in plan.Rows.OrderBy(r => r.Row))
+        {
+            var row = new Row { RowIndex = (uint)mr.Row };
+            foreach (MatCell mc in mr.Cells.OrderBy(c => c.Col))
+            {
+                var cell = new Cell { CellReference = $"{ColName(mc.Col)}{mr.Row}", StyleIndex = StyleFor(mr.Kind, mc.Col, st) };
+                if (mc.Formula is not null) cell.CellFormula = new CellFormula(mc.Formula);
+                else if (mc.Number is double n) cell.CellValue = new CellValue(n.ToString(CultureInfo.InvariantCulture));
+                else if (mc.Text is not null) SetInlineText(cell, mc.Text);
+                row.Append(cell);
+            }
+            sheetData.Append(row);
+        }
+        // №, code, name, unit, quantity, price, amount.
+        double[] widths = [6, 14, 60, 10, 14, 14, 18];
+        var cols = new Columns(widths.Select((w, i) => new Column { Min = (uint)i + 1, Max = (uint)i + 1, Width = w, CustomWidth = true }));
+        WorksheetPart part = wbp.AddNewPart<WorksheetPart>();
+        part.Worksheet = new Worksheet(cols, sheetData);
+
+        Sheets sheets = wbp.Workbook.Sheets ?? wbp.Workbook.AppendChild(new Sheets());
+        var taken = sheets.Elements<Sheet>().Select(s => s.Name?.Value?.Trim() ?? "").ToHashSet(StringComparer.OrdinalIgnoreCase);
+        string name = plan.SheetName;
+        for (int k = 2; taken.Contains(name); k++) name = $"{plan.SheetName} ({k})";
+        uint sheetId = sheets.Elements<Sheet>().Select(s => s.SheetId?.Value ?? 0).DefaultIfEmpty().Max() + 1;
+        sheets.Append(new Sheet { Name = name, SheetId = sheetId, Id = wbp.GetIdOfPart(part) });
+        part.Worksheet.Save();
+        FinishWorkbook(wbp);
+        return name;
+    }
+
     private readonly record struct MatStyles(
         uint Title, uint Hdr, uint Sec, uint Text, uint Center, uint Qty, uint Money, uint BoldText, uint BoldMoney);
 

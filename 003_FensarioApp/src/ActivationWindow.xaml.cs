@@ -19,7 +19,7 @@ public static class LanguageSetting
 
     public static IReadOnlyList<Lang> All { get; } =
     [
-        Lang.Uz, Lang.Ru, Lang.En
+        Lang.UzCyrl, Lang.UzLatn, Lang.Ru
     ];
 
     /// <summary>The stored language, or the first one when it cannot be read.</summary>
@@ -31,7 +31,7 @@ public static class LanguageSetting
             using var key = Registry.CurrentUser.OpenSubKey(KeyPath);
             return Loc.Parse(key?.GetValue(ValueName) as string);
         }
-        catch { return Lang.Uz; }
+        catch { return Lang.UzCyrl; }
     }
 
     public static void Save(Lang lang)
@@ -104,7 +104,7 @@ public partial class ActivationWindow : Window
         MachineBox.Text = state.MachineKey;
         // The storage path is shown only when the store cannot be used, so the user can report
         // where it lies.
-        PathText.Text = state.Status == LicenseStatus.Unusable
+        PathText.Text = state.Status == LicenseStatus.Error
             ? AppInfo.VersionLabel + "   ·   " + manager.StorePath
             : AppInfo.VersionLabel;
         PhoneText.Text = "+998 (00) 000-00-01  ·  +998 (00) 000-00-02";

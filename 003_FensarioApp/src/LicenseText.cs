@@ -26,9 +26,9 @@ public static class LicenseText
         LicenseStatus.Licensed when s.Quota is { } n => Loc.T("LicQuotaOf", s.RunsLeft, n),
         LicenseStatus.Licensed when s.Expiry is { } d => Loc.T("LicBannerUntil", d.ToString("dd.MM.yyyy"), s.DaysLeft),
         LicenseStatus.Licensed => Loc.T("LicActivePerp"),
-        LicenseStatus.Expired => s.Fault != LicenseFault.None ? Fault(s.Fault) : Loc.T("LicTrialOver", 15),
-        LicenseStatus.Exhausted => Loc.T("LicQuotaSpent", s.Quota ?? 0),
-        LicenseStatus.KeyExpired => s.Fault == LicenseFault.KeyExpired
+        LicenseStatus.TrialExpired => s.Fault != LicenseFault.None ? Fault(s.Fault) : Loc.T("LicTrialOver", 15),
+        LicenseStatus.QuotaSpent => Loc.T("LicQuotaSpent", s.Quota ?? 0),
+        LicenseStatus.LicenseExpired => s.Fault == LicenseFault.KeyExpired
             ? Loc.T("LicKeyExpired", s.Expiry?.ToString("dd.MM.yyyy") ?? "")
             : Loc.T("LicExpiredOn", s.Expiry?.ToString("dd.MM.yyyy") ?? ""),
         LicenseStatus.Tampered => s.Fault != LicenseFault.None
@@ -66,7 +66,7 @@ public static class LicenseText
         LicenseFault.WrongMachine => Loc.T("LicWrongMachine"),
         LicenseFault.Unverifiable => Loc.T("LicUnverifiable"),
         LicenseFault.KeyExpired => Loc.T("LicKeyExpired", ""),
-        LicenseFault.Exhausted => Loc.T("LicQuotaSpent", 0),
+        LicenseFault.QuotaSpent => Loc.T("LicQuotaSpent", 0),
         _ => Loc.T("LicUnverifiable")
     };
 }

@@ -96,8 +96,8 @@ public partial class MainWindow : Window
         _state = state;
         LicenseChip.Text = LicenseText.Banner(state);
         LicenseChip.Visibility = state.Perpetual ? Visibility.Collapsed : Visibility.Visible;
-        // Subscribers see a licence button; every other status is offered activation.
-        LicenseButton.Content = Loc.T(state.Status == LicenseStatus.Subscribed ? "BtnLicense" : "BtnActivateShort");
+        // A licensed user sees a licence button; every other status is offered activation.
+        LicenseButton.Content = Loc.T(state.Status == LicenseStatus.Licensed ? "BtnLicense" : "BtnActivateShort");
     }
 
     private void License_Click(object sender, RoutedEventArgs e)

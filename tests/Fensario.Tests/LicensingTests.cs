@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using Fensario.App;
+using Fensario.Core;
 using Fensario.Licensing;
 using Fensario.Stubs;
 using Xunit;
@@ -145,6 +147,27 @@ public sealed class LicensingTests : IDisposable
         Assert.Equal(1000, PriceList.PriceOf(1200));
         Assert.Null(PriceList.TierOf(121));
         Assert.Null(PriceList.PriceOf(null));
+    }
+
+    [Fact]
+    public void License_texts_read_the_states_the_manager_returns()
+    {
+        var m = new LicenseManager(Db);
+        var trial = m.Consume();
+        Assert.Equal(Loc.T("ActHeadTrial", 14), LicenseText.Head(trial));
+        Assert.Equal(Loc.T("LicTrialLeft", 14), LicenseText.Banner(trial));
+
+        Assert.Equal(Loc.T("LicBadKey"), LicenseText.Notice(m.Activate("ABC")));
+        Assert.Equal(Loc.T("ActHeadNeed"), LicenseText.Head(m.Activate("ABC")));
+
+        while (m.Evaluate().CanRun) m.Consume();
+        Assert.Equal(Loc.T("LicTrialOver", 15), LicenseText.Notice(m.Evaluate()));
+
+        File.WriteAllLines(Db, File.ReadAllLines(Db).Select(l => l.StartsWith("trial_runs\t") ? "trial_runs\tMQ==\t00" : l));
+        Assert.Equal(Loc.T("LicTampered"), LicenseText.Notice(new LicenseManager(Db).Evaluate()));
+
+        var broken = new LicenseManager(_dir).Evaluate();
+        Assert.Equal(Loc.T("LicStoreError", broken.Detail), LicenseText.Notice(broken));
     }
 
     private static int FreePort()

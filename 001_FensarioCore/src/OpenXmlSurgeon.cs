@@ -203,6 +203,8 @@ public static class OpenXmlSurgeon
             else if (chrome.Number is double num)
             {
                 cell.DataType = null;   // a number must carry no t="str"
+                cell.CellFormula = null;   // nor the cloned cell's formula or inline text
+                cell.InlineString = null;
                 cell.CellValue = new CellValue(num.ToString(CultureInfo.InvariantCulture));
             }
         }
@@ -557,12 +559,14 @@ public static class OpenXmlSurgeon
             CellFormats formats = _ss.CellFormats!;
             List<CellFormat> all = formats.Elements<CellFormat>().ToList();
             CellFormat? source = (baseIndex ?? 0) < all.Count ? all[(int)(baseIndex ?? 0)] : null;
-            // A format with the same font, border, number format and the red fill is reused
-            // instead of appending a duplicate. Alignment and protection are not compared.
+            // A format with the same font, border, number format, alignment, protection and the
+            // red fill is reused instead of appending a duplicate.
             for (int i = 0; i < all.Count; i++)
                 if ((all[i].FontId?.Value ?? 0) == (source?.FontId?.Value ?? 0) &&
                     (all[i].BorderId?.Value ?? 0) == (source?.BorderId?.Value ?? 0) &&
                     (all[i].NumberFormatId?.Value ?? 0) == (source?.NumberFormatId?.Value ?? 0) &&
+                    all[i].Alignment?.OuterXml == source?.Alignment?.OuterXml &&
+                    all[i].Protection?.OuterXml == source?.Protection?.OuterXml &&
                     all[i].FillId?.Value == _fillId)
                     return _cache[baseIndex ?? 0] = (uint)i;
             CellFormat look = (CellFormat?)source?.CloneNode(true) ?? new CellFormat();

@@ -51,13 +51,13 @@ public static class Periods
         });
 
     /// <summary>
-    /// The negative lookahead skips letters followed by "(", such as LOG10(, so function names are
-    /// not treated as cell references.
+    /// The negative lookahead skips letters and digits followed by "(", such as LOG10(, so function
+    /// names are not treated as cell references; it also bars a shorter run of the same digits.
     /// </summary>
     private static readonly Regex RefRe = new(
         // The sheet alternative matches only to be left alone, so a sheet-qualified
         // reference is returned unchanged as a whole.
-        @"(?<sheet>(?:'[^']*'|\w+)!\$?[A-Za-z]{1,3}\$?\d+)|(?<c1>\$?)(?<col>[A-Za-z]{1,3})(?<c2>\$?)(?<row>\d+)(?!\s*\()",
+        @"(?<sheet>(?:'[^']*'|\w+)!\$?[A-Za-z]{1,3}\$?\d+)|(?<c1>\$?)(?<col>[A-Za-z]{1,3})(?<c2>\$?)(?<row>\d+)(?!\d|\s*\()",
         RegexOptions.Compiled);
 
     /// <summary>Add one block per extra period to a planned sheet: repeater columns copied, balance stamped.</summary>

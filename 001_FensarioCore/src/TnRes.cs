@@ -205,23 +205,24 @@ public sealed class TnRes
         if (VsegoEquipRow != 0) grandParts.Add($"H{VsegoEquipRow}"); else if (BlockTotal(eq) is string efinC) grandParts.Add(efinC);
         if (GrandRow != 0 && grandParts.Count > 0) e.Add(new CellEdit(GrandRow, 8, string.Join("+", grandParts)));
 
-        string eqH = VsegoEquipRow != 0 ? $"H{VsegoEquipRow}" : "0";
+        // Without a "ВСЕГО ОБОРУДОВАНИЯ" row, the equipment block's own total stands in for it.
+        string eqH = VsegoEquipRow != 0 ? $"H{VsegoEquipRow}" : BlockTotal(eq) is string eqT ? $"({eqT})" : "0";
         if (ProchieRow != 0 && GrandRow != 0)
         {
             // Percent is parsed from the marker text. For example, "17,27 %" gives 17.27, and that
             // value is also used when no percent appears. Equipment is taken out of the base.
             double pct = PercentOf(res, ProchieRow, 4) ?? 17.27;
-            string baseExpr = VsegoEquipRow != 0 ? $"(H{GrandRow}-{eqH})" : $"H{GrandRow}";
+            string baseExpr = eqH != "0" ? $"(H{GrandRow}-{eqH})" : $"H{GrandRow}";
             e.Add(new CellEdit(ProchieRow, 8, $"{baseExpr}*{Inv(pct)}/100"));
         }
         if (ItogoBezRow != 0 && GrandRow != 0 && ProchieRow != 0)
-            e.Add(new CellEdit(ItogoBezRow, 8, $"{(VsegoEquipRow != 0 ? $"H{GrandRow}-{eqH}" : $"H{GrandRow}")}+H{ProchieRow}"));
+            e.Add(new CellEdit(ItogoBezRow, 8, $"{(eqH != "0" ? $"H{GrandRow}-{eqH}" : $"H{GrandRow}")}+H{ProchieRow}"));
         // chain holds the last total row that was written, so each step builds on the most recent
         // one. If ItogoBezRow is missing, insurance, VAT and the final line are not written.
         int? chain = ItogoBezRow != 0 ? ItogoBezRow : null;
         if (ItogoSRow != 0 && ItogoBezRow != 0)
         {
-            e.Add(new CellEdit(ItogoSRow, 8, VsegoEquipRow != 0 ? $"H{ItogoBezRow}+{eqH}" : $"H{ItogoBezRow}"));
+            e.Add(new CellEdit(ItogoSRow, 8, eqH != "0" ? $"H{ItogoBezRow}+{eqH}" : $"H{ItogoBezRow}"));
             chain = ItogoSRow;
         }
         if (StrahRow != 0 && chain != null)

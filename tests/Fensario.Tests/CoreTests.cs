@@ -27,7 +27,7 @@ public sealed class CoreTests : IDisposable
     [Theory, InlineData(false), InlineData(true)]
     public void New_sheet_from_one_workbook(bool embed)
     {
-        var src = Books.Save(In("smeta.xlsx"), ("_ЛРВ", Books.Lrv), ("_РС", Books.Rs));
+        var src = Books.Save(In("smeta.xlsx"), ("_ЛРВ", ws => { Books.Lrv(ws); ws.Cell(3, 8).FormulaA1 = "E3+3"; }), ("_РС", Books.Rs));
         var rep = Run(src, In("out.xlsx"), new GenerateOptions { EmbedPrices = embed });
         Assert.Equal((3, 2), (rep.Works, rep.ResourceLines));
         Assert.True(rep.RowsWritten > 6);
@@ -38,6 +38,7 @@ public sealed class CoreTests : IDisposable
         Assert.Equal($"SUM(H{w + 1}:H{w + 2})", f2.Cell(w, 8).FormulaA1);
         Assert.Equal(10 * 2 * 500 + 10 * 0.4 * 1500, f2.Cell(w, 8).Value.GetNumber());
         Assert.Equal(1600, f2.Cell(w, 7).Value.GetNumber());
+        Assert.Equal(("", 8.0), (f2.Cell(3, 8).FormulaA1, f2.Cell(3, 8).Value.GetNumber()));   // the ordinal 8 replaces the header's formula
         Assert.Equal(embed ? "" : "_РС!$F$5*1000", f2.Cell(w + 2, 7).FormulaA1);
         Assert.Equal(1500, f2.Cell(w + 2, 7).Value.GetNumber());
         Assert.Equal(("ТРУД", "МАТ"), (f2.Cell(w + 1, 10).GetString(), f2.Cell(w + 2, 10).GetString()));
@@ -161,6 +162,7 @@ public sealed class CoreTests : IDisposable
             Assert.True(f2.Cell(7, 8 + 6).IsEmpty());                  // a summing work line gets no copies
             Assert.Equal("Фев", f2.Cell(2, 5 + 12).GetString());       // labels three rows above "1 2 3"
         }
+        Assert.Equal("ROUND(LOG10(M5),2)", Periods.Shift("ROUND(LOG10(G5),2)", 6));   // a function name is no reference
     }
 
     [Fact]
@@ -267,6 +269,25 @@ public sealed class CoreTests : IDisposable
         Assert.Contains(new CellEdit(11, 8, "H9+H10"), edits);
         Assert.Contains(new CellEdit(12, 8, "H6+H11"), edits);
         Assert.Contains(new CellEdit(2, 7, "H6"), edits);
+
+        // Equipment with no "ВСЕГО ОБОРУДОВАНИЯ" row is still taken out of the other-costs base.
+        var eq = wb.AddWorksheet("EQ");
+        Books.Row(eq, 1, 1, 2, 3);
+        Books.Row(eq, 2, "ТРУДОВЫЕ РЕСУРСЫ");
+        Books.Row(eq, 3, 1, "001", "", "Затраты труда рабочих", "чел.-ч", 20, 500);
+        Books.Row(eq, 4, "", "", "", "ИТОГО");
+        Books.Row(eq, 5, "ОБОРУДОВАНИЕ");
+        Books.Row(eq, 6, 2, "003", "", "Насос", "шт", 1, 9000);
+        Books.Row(eq, 7, "", "", "", "ИТОГО");
+        Books.Row(eq, 8, "", "", "", "ВСЕГО");
+        Books.Row(eq, 9, "", "", "", "ПРОЧИЕ ЗАТРАТЫ 10 %");
+        Books.Row(eq, 10, "", "", "", "ИТОГО БЕЗ ОБОРУДОВАНИЯ");
+        Books.Row(eq, 11, "", "", "", "ИТОГО С ОБОРУДОВАНИЕМ");
+        edits = TnRes.Parse(eq).PlanEdits(eq, new Dictionary<int, List<string>>());
+        Assert.Contains(new CellEdit(8, 8, "H4+H7"), edits);
+        Assert.Contains(new CellEdit(9, 8, "(H8-(H7))*10/100"), edits);
+        Assert.Contains(new CellEdit(10, 8, "H8-(H7)+H9"), edits);
+        Assert.Contains(new CellEdit(11, 8, "H10+(H7)"), edits);
     }
 
     [Fact]

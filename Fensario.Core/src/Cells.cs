@@ -11,10 +11,9 @@ public static class Cells
     public static string S(IXLCell c)
     {
         if (c.IsEmpty()) return "";
-        var d = double.NaN;
         // A number is formatted in the invariant culture, so 1.5 is always read as "1.5" whatever
         // the thread culture is.
-        return c.DataType == XLDataType.Number && c.TryGetValue(out d)
+        return c.DataType == XLDataType.Number && c.TryGetValue(out double d)
             ? d.ToString(CultureInfo.InvariantCulture) : c.GetString().Trim();
     }
     private static readonly Regex IntRe = new(@"^\d+$", RegexOptions.Compiled);

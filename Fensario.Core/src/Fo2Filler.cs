@@ -22,10 +22,10 @@ public static class Fo2Filler
         MaterialsCollector? mats, List<(int r1, int c1, int r2, int c2)> merges)
     {
         int last = f2.LastRowUsed()?.RowNumber() ?? 0;
-        var a = new FillContext
+        var ctx = new FillContext
         {
             prices = prices, f2 = f2, rep = rep, opt = opt, edits = new(), mats = mats,
-            sheetRef = MaterialsCollector.SheetRef(f2.Name), pendingB = "", pendingC = "", pendingD = "",
+            sheetRef = MaterialsCollector.SheetRef(f2.Name), pendingCode = "", pendingName = "", pendingUnit = "",
             volumeRows = new(),
         };
         for (int r = DataStart(f2, last); r <= last; r++)
@@ -34,31 +34,31 @@ public static class Fo2Filler
             string name = Cells.S(f2.Cell(r, 3)), unit = Cells.S(f2.Cell(r, 4));
             if (Cells.IsInt(no))
             {
-                CloseWork(ref a);
+                CloseWork(ref ctx);
                 rep.Works++;
-                a.pendingHdr = r; a.pendingB = code; a.pendingC = name; a.pendingD = unit;
-                a.pendingIsScena = Cells.IsScena(code);
+                ctx.pendingHdr = r; ctx.pendingCode = code; ctx.pendingName = name; ctx.pendingUnit = unit;
+                ctx.pendingIsScena = Cells.IsScena(code);
             }
             else if (Cells.IsDec(no))
             {
                 rep.ResourceLines++;
                 // Количество ресурса — F, а если F пусто — E.
                 int qtyCol = Cells.Num(f2.Cell(r, 6)) is null ? 5 : 6;
-                if (PriceLine(r, code, name, unit, qtyCol, ref a))
-                    a.edits.Add(new CellEdit(r, 8, $"G{r}*{OpenXmlSurgeon.ColName(qtyCol)}{r}", Amount: true));
-                if (a.pendingHdr != 0)
+                if (PriceLine(r, code, name, unit, qtyCol, ref ctx))
+                    ctx.edits.Add(new CellEdit(r, 8, $"G{r}*{OpenXmlSurgeon.ColName(qtyCol)}{r}", Amount: true));
+                if (ctx.pendingHdr != 0)
                 {
-                    if (a.kidsFirst == 0) a.kidsFirst = r;
-                    a.kidsLast = r;
+                    if (ctx.kidsFirst == 0) ctx.kidsFirst = r;
+                    ctx.kidsLast = r;
                 }
             }
-            else if (no.Length > 0 || name.Length > 0) CloseWork(ref a);
+            else if (no.Length > 0 || name.Length > 0) CloseWork(ref ctx);
         }
-        CloseWork(ref a);
+        CloseWork(ref ctx);
         rep.FilledExisting = prices is not null;
-        rep.RowsWritten = a.edits.Select(e => e.Row).Distinct().Count();
-        Periods.ExpandFill(f2, a.edits, a.volumeRows, Cells.ColumnNumberRow(f2), opt, merges);
-        return a.edits;
+        rep.RowsWritten = ctx.edits.Select(e => e.Row).Distinct().Count();
+        Periods.ExpandFill(f2, ctx.edits, ctx.volumeRows, Cells.ColumnNumberRow(f2), opt, merges);
+        return ctx.edits;
     }
 
     /// <summary>
@@ -66,47 +66,47 @@ public static class Fo2Filler
     /// ресурсов и сценарий — своя цена × объём. Объём — E, а если E пусто — F; числа в обоих или
     /// ни в одном — замечание и сумма 0.
     /// </summary>
-    private static void CloseWork(ref FillContext a)
+    private static void CloseWork(ref FillContext ctx)
     {
-        int r = a.pendingHdr;
+        int r = ctx.pendingHdr;
         if (r == 0) return;
-        bool sums = !a.pendingIsScena && a.kidsFirst > 0;
-        bool inE = Cells.Num(a.f2.Cell(r, 5)) is not null, inF = Cells.Num(a.f2.Cell(r, 6)) is not null;
+        bool sums = !ctx.pendingIsScena && ctx.kidsFirst > 0;
+        bool inE = Cells.Num(ctx.f2.Cell(r, 5)) is not null, inF = Cells.Num(ctx.f2.Cell(r, 6)) is not null;
         int vol = inE == inF ? 0 : inE ? 5 : 6;
         string v = OpenXmlSurgeon.ColName(vol);
         if (vol == 0)
         {
-            a.rep.VolumeNotes.Add(new VolumeNote(r, a.pendingC, inE));
-            if (!sums) PriceLine(r, a.pendingB, a.pendingC, a.pendingD, 5, ref a);
-            a.edits.Add(new CellEdit(r, 8, null, 0, Amount: true));
+            ctx.rep.VolumeNotes.Add(new VolumeNote(r, ctx.pendingName, inE));
+            if (!sums) PriceLine(r, ctx.pendingCode, ctx.pendingName, ctx.pendingUnit, 5, ref ctx);
+            ctx.edits.Add(new CellEdit(r, 8, null, 0, Amount: true));
         }
         else if (sums)
         {
-            a.edits.Add(new CellEdit(r, 8, $"SUM(H{a.kidsFirst}:H{a.kidsLast})", Amount: true));
-            a.edits.Add(new CellEdit(r, 7, $"IF({v}{r}=0,\"\",{Money.Round($"H{r}/{v}{r}")})", Amount: true));
-            a.volumeRows[r] = (vol, true);
+            ctx.edits.Add(new CellEdit(r, 8, $"SUM(H{ctx.kidsFirst}:H{ctx.kidsLast})", Amount: true));
+            ctx.edits.Add(new CellEdit(r, 7, $"IF({v}{r}=0,\"\",{Money.Round($"H{r}/{v}{r}")})", Amount: true));
+            ctx.volumeRows[r] = (vol, true);
         }
         else
         {
-            if (PriceLine(r, a.pendingB, a.pendingC, a.pendingD, vol, ref a))
-                a.edits.Add(new CellEdit(r, 8, $"G{r}*{v}{r}", Amount: true));
-            a.volumeRows[r] = (vol, false);
+            if (PriceLine(r, ctx.pendingCode, ctx.pendingName, ctx.pendingUnit, vol, ref ctx))
+                ctx.edits.Add(new CellEdit(r, 8, $"G{r}*{v}{r}", Amount: true));
+            ctx.volumeRows[r] = (vol, false);
         }
-        a.pendingHdr = 0; a.kidsFirst = 0; a.kidsLast = 0; a.pendingIsScena = false;
+        ctx.pendingHdr = 0; ctx.kidsFirst = 0; ctx.kidsLast = 0; ctx.pendingIsScena = false;
     }
 
     /// <summary>
     /// Цена одной строки. Строка, которой нет в справочнике, но с числом в G, сохраняет свою цену
     /// и попадает в PricedInFormOnly; остальные цены ставит <see cref="ApplyPrice"/>.
     /// </summary>
-    private static bool PriceLine(int r, string code, string name, string unit, int qtyCol, ref FillContext a)
+    private static bool PriceLine(int r, string code, string name, string unit, int qtyCol, ref FillContext ctx)
     {
-        if (a.prices is not null && Cells.Num(a.f2.Cell(r, 7)) is not null && a.prices.Resolve(code, name, unit, out _) is null)
+        if (ctx.prices is not null && Cells.Num(ctx.f2.Cell(r, 7)) is not null && ctx.prices.Resolve(code, name, unit, out _) is null)
         {
-            a.rep.PricedInFormOnly.Add(new UnmatchedRow(r, code, name, unit));
+            ctx.rep.PricedInFormOnly.Add(new UnmatchedRow(r, code, name, unit));
             return true;
         }
-        return ApplyPrice(r, code, name, unit, qtyCol, ref a);
+        return ApplyPrice(r, code, name, unit, qtyCol, ref ctx);
     }
 
     /// <summary>Первая строка данных шаблона: после строки нумерации «1 2 3», иначе строка «Раздел», иначе 15.</summary>
@@ -130,69 +130,67 @@ public static class Fo2Filler
         public List<CellEdit> edits;
         public MaterialsCollector? mats;
         public string sheetRef;
-        public string pendingC;
-        public string pendingB;
-        public string pendingD;
+        public string pendingName;
+        public string pendingCode;
+        public string pendingUnit;
         public int pendingHdr;
         public bool pendingIsScena;
         public int kidsFirst;
         public int kidsLast;
-        public Dictionary<int, (int Lo, bool Multi)> volumeRows;
+        public Dictionary<int, (int Qty, bool Exempt)> volumeRows;
     }
 
     /// <summary>
     /// Returns true when the row has a price, either matched in the reference list or, without a
     /// list, already present in G.
     /// </summary>
-    private static bool ApplyPrice(int r, string code, string name, string unit, int qtyCol, ref FillContext a)
+    private static bool ApplyPrice(int r, string code, string name, string unit, int qtyCol, ref FillContext ctx)
     {
         // Без справочника: строка считается разрешённой, если цена (G) уже заполнена.
-        if (a.prices is null)
+        if (ctx.prices is null)
         {
-            bool linked = !a.f2.Cell(r, 7).IsEmpty();
-            if (!linked) a.rep.Unmatched.Add(new UnmatchedRow(r, code, name, unit));
+            bool linked = !ctx.f2.Cell(r, 7).IsEmpty();
+            if (!linked) ctx.rep.Unmatched.Add(new UnmatchedRow(r, code, name, unit));
             return linked;
         }
-        PriceHit hit = a.prices.Resolve(code, name, unit, out MatchInfo info);
+        PriceHit? hit = ctx.prices.Resolve(code, name, unit, out MatchInfo info);
         if (hit is not null)
         {
-            double applied = hit.Factor;
             // A factor of exactly 1 gives a bare reference; otherwise the reference is multiplied,
             // e.g. factor 1.2 gives "ref*1.2".
-            string cellF = Money.Round(applied == 1.0
-                ? a.prices.Layout.PriceRef(hit.Row)
-                : a.prices.Layout.PriceRef(hit.Row) + "*" + Units.Inv(applied));
+            string cellF = Money.Round(hit.Factor == 1.0
+                ? ctx.prices.Layout.PriceRef(hit.Row)
+                : ctx.prices.Layout.PriceRef(hit.Row) + "*" + Units.Inv(hit.Factor));
             // Встроенные цены — число (цена × коэфф.), иначе формула-ссылка на справочник.
-            if (a.opt.EmbedPrices)
-                a.edits.Add(new CellEdit(r, 7, null, Money.Round(a.prices.PriceAt(hit.Row) * applied), false, true, null));
-            else a.edits.Add(new CellEdit(r, 7, cellF, null, false, true, null));
+            if (ctx.opt.EmbedPrices)
+                ctx.edits.Add(new CellEdit(r, 7, null, Money.Round(ctx.prices.PriceAt(hit.Row) * hit.Factor), false, true, null));
+            else ctx.edits.Add(new CellEdit(r, 7, cellF, null, false, true, null));
             if (info.Want == ResGroup.Material)
             {
                 // Absolute reference to the quantity cell on this sheet, e.g. qtyCol 6 and row 20
                 // give sheetRef + "$F$20".
-                string qtyRef = a.sheetRef + "$" + OpenXmlSurgeon.ColName(qtyCol) + "$" + r;
-                a.mats?.Add(a.prices.CategoryAt(hit.Row), code, name, unit, qtyRef, applied, hit.Row,
-                    a.opt.EmbedPrices ? null : cellF,
-                    a.opt.EmbedPrices ? Money.Round(a.prices.PriceAt(hit.Row) * applied) : (double?)null);
+                string qtyRef = ctx.sheetRef + "$" + OpenXmlSurgeon.ColName(qtyCol) + "$" + r;
+                ctx.mats?.Add(ctx.prices.CategoryAt(hit.Row), code, name, unit, qtyRef, hit.Factor, hit.Row,
+                    ctx.opt.EmbedPrices ? null : cellF,
+                    ctx.opt.EmbedPrices ? Money.Round(ctx.prices.PriceAt(hit.Row) * hit.Factor) : null);
             }
             if (hit.Fit != UnitFit.Direct)
-                a.rep.UnitNotes.Add(new UnitNote(r, name, Units.Norm(unit), a.prices.UnitAt(hit.Row), applied, hit.Fit));
-            if (info.GroupMismatch) a.rep.GroupNotes.Add(new GroupNote(r, name, Units.Norm(unit), info.Want, info.Got, hit.Row));
-            if (info.CodelessAmbiguous) a.rep.CodelessNotes.Add(new CodelessNote(r, name, Units.Norm(unit), hit.Row, info.Candidates));
-            string? ln = info.LooseFrom;
-            if (ln is not null) a.rep.NameNotes.Add(new NameNote(r, name, ln, hit.Row));
+                ctx.rep.UnitNotes.Add(new UnitNote(r, name, Units.Norm(unit), ctx.prices.UnitAt(hit.Row), hit.Factor, hit.Fit));
+            if (info.GroupMismatch) ctx.rep.GroupNotes.Add(new GroupNote(r, name, Units.Norm(unit), info.Want, info.Got, hit.Row));
+            if (info.CodelessAmbiguous) ctx.rep.CodelessNotes.Add(new CodelessNote(r, name, Units.Norm(unit), hit.Row, info.Candidates));
+            if (info.LooseFrom is { } ln) ctx.rep.NameNotes.Add(new NameNote(r, name, ln, hit.Row));
             return true;
         }
 
         // Не сопоставлено справочнику: пометка ND в цене, H пересчитывается;
         // материал попадает в сбор без цены.
-        a.edits.Add(new CellEdit(r, 7, null, null, false, false, "ND", true));
-        a.edits.Add(new CellEdit(r, 8, null, null, true, false)); // H = F × G
+        ctx.edits.Add(new CellEdit(r, 7, null, null, false, false, "ND", true));
+        ctx.edits.Add(new CellEdit(r, 8, null, null, true, false)); // H = F × G
         // Quantity-only lines are kept out of the materials list even when they belong to the
         // material group.
         if (info.Want == ResGroup.Material && !Cells.IsQuantityOnly(name))
-            a.mats?.Add("МАТ", code, name, unit, a.sheetRef + "$" + OpenXmlSurgeon.ColName(qtyCol) + "$" + r, 1, 0, null, null);
-        a.rep.Unmatched.Add(new UnmatchedRow(r, code, name, unit));
+            ctx.mats?.Add("МАТ", code, name, unit, ctx.sheetRef + "$" + OpenXmlSurgeon.ColName(qtyCol) + "$" + r, 1, 0, null, null);
+        ctx.rep.Unmatched.Add(new UnmatchedRow(r, code, name, unit));
         return false;
     }
 }

@@ -149,10 +149,10 @@ public static class Fo2Generator
 
             if (opt.IncludeIssueLog)
             {
-                var md = IssueLog.Build(rep, DateTime.Now);
+                var logText = IssueLog.Build(rep, DateTime.Now);
                 // The log is attached only when Build returns something; a null means there is
                 // nothing to report.
-                if (md != null) { rep.IssueLog = md; rep.IssueCount = IssueLog.Count(rep); }
+                if (logText != null) { rep.IssueLog = logText; rep.IssueCount = IssueLog.Count(rep); }
             }
         }
         catch (Exception ex)
@@ -223,12 +223,12 @@ public static class Fo2Generator
             // A file whose sheet list cannot be read is skipped rather than failing the whole
             // search.
             try { names = SheetNames(f); } catch { continue; }
-            var lower = names.Select(n => n.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            if (lrv == null && lower.Contains("_ЛРВ")) { lrv = f; if (lower.Contains("_РС")) rs = f; }
-            if (rs == null && lower.Contains("_РС")) rs = f;
+            var sheets = names.Select(n => n.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            if (lrv == null && sheets.Contains("_ЛРВ")) { lrv = f; if (sheets.Contains("_РС")) rs = f; }
+            if (rs == null && sheets.Contains("_РС")) rs = f;
             // A combined book needs a RES sheet plus either LRV or F5; it is only used when no
             // _ЛРВ/_РС pair is found.
-            if (combined == null && lower.Contains("RES")) { if (lower.Contains("LRV") || lower.Contains("F5")) combined = f; }
+            if (combined == null && sheets.Contains("RES")) { if (sheets.Contains("LRV") || sheets.Contains("F5")) combined = f; }
             if (lrv != null && rs != null) break;
         }
         return (lrv, rs, combined);

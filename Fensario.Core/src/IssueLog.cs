@@ -48,11 +48,11 @@ public static class IssueLog
         // The width of the field column — for the whole file at once (no misalignment between rows)
         int w = items.SelectMany(i => i.Fields).Select(f => f.Key.Length)
                      .Append(Loc.T("FldReason").Length).Max();
-        int n2 = 0;
+        int no = 0;
         foreach (var i in items.OrderBy(i => i.Row).ThenBy(i => i.Kind, StringComparer.Ordinal))
         {
             sb.AppendLine("--------------------------------------------------------------------");
-            sb.AppendLine($"[{++n2}] {rep.Sheet}!{i.Row}-{Loc.T("LogRowWord")} — {i.Kind.ToUpperInvariant()}");
+            sb.AppendLine($"[{++no}] {rep.Sheet}!{i.Row}-{Loc.T("LogRowWord")} — {i.Kind.ToUpperInvariant()}");
             foreach (var (key, val) in i.Fields)
                 if (val.Length > 0) sb.AppendLine($"     {key.PadRight(w)}: {val}");
             sb.AppendLine($"     {Loc.T("FldReason").PadRight(w)}: {i.Reason}");

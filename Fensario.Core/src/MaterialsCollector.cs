@@ -96,18 +96,18 @@ public sealed class MaterialsCollector
             foreach (var e in grp)
                 foreach (var qe in SumParts(e.QtyRefs))
                 {
-                    var row = new List<MatCell> { new(1, null!, null!, ++n), new MatCell(2, e.Code), new MatCell(3, e.Name),
-                        new MatCell(4, e.UnitRaw), new MatCell(5, null!, qe) };
-                    if (e.PriceFormula is not null) row.Add(new MatCell(6, null!, e.PriceFormula));
-                    else if (e.PriceValue is double pv) row.Add(new MatCell(6, null!, null!, pv));
+                    var row = new List<MatCell> { new(1, null, null, ++n), new MatCell(2, e.Code), new MatCell(3, e.Name),
+                        new MatCell(4, e.UnitRaw), new MatCell(5, null, qe) };
+                    if (e.PriceFormula is not null) row.Add(new MatCell(6, null, e.PriceFormula));
+                    else if (e.PriceValue is double pv) row.Add(new MatCell(6, null, null, pv));
                     // Without a price, the row has no sum, and the subtotal SUM skips its empty G
                     // cell.
                     if (e.PriceFormula is not null || e.PriceValue is not null)
-                        row.Add(new MatCell(7, null!, $"E{rr}*F{rr}"));
+                        row.Add(new MatCell(7, null, $"E{rr}*F{rr}"));
                     plan.Rows.Add(new MatPlanRow(rr, MatKind.Item, row)); rr++;
                 }
             plan.Rows.Add(new MatPlanRow(rr, MatKind.Subtotal, new() {
-                new MatCell(3, "ИТОГО:"), new MatCell(7, null!, $"SUM(G{firstItem}:G{rr - 1})") }));
+                new MatCell(3, "ИТОГО:"), new MatCell(7, null, $"SUM(G{firstItem}:G{rr - 1})") }));
             tots.Add(rr); rr++;
         }
         // A grand total is only written for two or more categories; with one, the subtotal is the
@@ -115,7 +115,7 @@ public sealed class MaterialsCollector
         if (tots.Count > 1)
         {
             plan.Rows.Add(new MatPlanRow(rr, MatKind.Total, new() {
-                new MatCell(3, "ВСЕГО:"), new MatCell(7, null!, string.Join("+", tots.Select(r => $"G{r}"))) }));
+                new MatCell(3, "ВСЕГО:"), new MatCell(7, null, string.Join("+", tots.Select(r => $"G{r}"))) }));
             rr++;
         }
         // ItemCount counts rows, not distinct materials, because of split formulas.

@@ -209,16 +209,16 @@ public static class OpenXmlSurgeon
             }
         }
 
-        AmountStyles styles2 = new(wbp);
-        AlertStyles alerts2 = new(wbp);
+        AmountStyles amounts = new(wbp);
+        AlertStyles alerts = new(wbp);
 
         // Plan rows are appended in ascending row order, because sheetData requires rows in order.
         foreach (PlanRow plr in plan.Rows.OrderBy(r => r.Row))
         {
             Row row = new() { RowIndex = (uint)plr.Row };
-            (uint?[] Styles, double? Height, bool Custom) empty = default;
+            (uint?[] Styles, double? Height, bool Custom) styleDims = default;
             (uint?[] Styles, double? Height, bool Custom) sourceDims = default;
-            var cloneFrom = plr.StyleRow > 0 && sourceHeights.TryGetValue(plr.StyleRow, out empty);
+            var cloneFrom = plr.StyleRow > 0 && sourceHeights.TryGetValue(plr.StyleRow, out styleDims);
             var sourceFrom = plr.SourceRow > 0 && sourceHeights.TryGetValue(plr.SourceRow, out sourceDims);
             // The height of the row the content comes from wins over the height of the style row.
             if (sourceFrom && sourceDims.Height is { } sh)
@@ -226,10 +226,10 @@ public static class OpenXmlSurgeon
                 row.Height = sh;
                 row.CustomHeight = sourceDims.Custom;
             }
-            else if (cloneFrom && empty.Height is { } eh)
+            else if (cloneFrom && styleDims.Height is { } eh)
             {
                 row.Height = eh;
-                row.CustomHeight = empty.Custom;
+                row.CustomHeight = styleDims.Custom;
             }
 
             Dictionary<int, PlanCell> byCol = plr.Cells.ToDictionary(c => c.Col);
@@ -241,7 +241,7 @@ public static class OpenXmlSurgeon
 
             for (int col = 1; col <= lastCol; col++)
             {
-                byCol.TryGetValue(col, out PlanCell pc);
+                byCol.TryGetValue(col, out PlanCell? pc);
                 // Styles come from the _ЛРВ cell of the source column: G, H and the
                 // columns past J borrow F's, I and J stay bare.
                 int source = Periods.SourceOf(col);
@@ -249,7 +249,7 @@ public static class OpenXmlSurgeon
                             : source is 7 or 8 ? 6
                             : Math.Min(source, 6);
                 uint? baseStyle = srcCol is int sc
-                    ? (sourceFrom ? sourceDims.Styles[sc] : null) ?? (cloneFrom ? empty.Styles[sc] : null)
+                    ? (sourceFrom ? sourceDims.Styles[sc] : null) ?? (cloneFrom ? styleDims.Styles[sc] : null)
                     : null;
 
                 // A column with neither content nor a template style gets no cell element at all.
@@ -258,9 +258,9 @@ public static class OpenXmlSurgeon
                 if (baseStyle is uint cs) cell.StyleIndex = cs;
 
                 if (pc is not null && pc.Amount)
-                    cell.StyleIndex = styles2.ForCell(col, cell.StyleIndex?.Value);
+                    cell.StyleIndex = amounts.ForCell(col, cell.StyleIndex?.Value);
                 if (pc is not null && pc.Alert)
-                    cell.StyleIndex = alerts2.For(cell.StyleIndex?.Value);
+                    cell.StyleIndex = alerts.For(cell.StyleIndex?.Value);
 
                 // These cells are new, so no type or cached value needs clearing.
                 if (pc?.Formula is not null)
@@ -281,8 +281,8 @@ public static class OpenXmlSurgeon
 
             sheetData.Append(row);
         }
-        styles2.Save();
-        alerts2.Save();
+        amounts.Save();
+        alerts.Save();
 
         RebuildBodyMerges(newWs, plan, sourceMerges);
 
@@ -377,10 +377,10 @@ public static class OpenXmlSurgeon
     private static MatStyles EnsureMaterialStyles(WorkbookPart wbp)
     {
         WorkbookStylesPart wsp = wbp.WorkbookStylesPart ?? wbp.AddNewPart<WorkbookStylesPart>();
-        StyleCounters a = default;
+        StyleCounters counters = default;
         wsp.Stylesheet ??= new Stylesheet();
-        a.ss = wsp.Stylesheet;
-        Stylesheet ss = a.ss;
+        counters.ss = wsp.Stylesheet;
+        Stylesheet ss = counters.ss;
         ss.Fonts ??= new Fonts(new Font());
         ss.Fills ??= new Fills(new Fill(), new Fill());
         ss.Borders ??= new Borders(new Border());
@@ -403,13 +403,13 @@ public static class OpenXmlSurgeon
         ss.Fonts.Count = (uint)ss.Fonts.Elements<Font>().Count();
 
         // Thin box on all four sides.
-        a.border = (uint)ss.Borders.Elements<Border>().Count();
+        counters.border = (uint)ss.Borders.Elements<Border>().Count();
         ss.Borders.Append(new Border(new LeftBorder { Style = BorderStyleValues.Thin }, new RightBorder { Style = BorderStyleValues.Thin },
             new TopBorder { Style = BorderStyleValues.Thin }, new BottomBorder { Style = BorderStyleValues.Thin }, new DiagonalBorder()));
         ss.Borders.Count = (uint)ss.Borders.Elements<Border>().Count();
 
         // Pale grey header fill, FFF2F2F2.
-        a.fill = (uint)ss.Fills.Elements<Fill>().Count();
+        counters.fill = (uint)ss.Fills.Elements<Fill>().Count();
         ss.Fills.Append(new Fill(new PatternFill(new ForegroundColor { Rgb = "FFF2F2F2" }) { PatternType = PatternValues.Solid }));
         ss.Fills.Count = (uint)ss.Fills.Elements<Fill>().Count();
 
@@ -417,21 +417,21 @@ public static class OpenXmlSurgeon
 
         // The counter starts at the current number of cell formats, which is the index of the
         // first one appended below.
-        a.xf = (uint)ss.CellFormats.Elements<CellFormat>().Count();
+        counters.xf = (uint)ss.CellFormats.Elements<CellFormat>().Count();
 
-        // Each AddCellFormat returns the next index from a.xf, so these calls must stay in this
+        // Each AddCellFormat returns the next index from counters.xf, so these calls must stay in this
         // order and nothing else may append cell formats in between.
-        uint titleXf = AddCellFormat(MakeCellFormat(title, false, false, null, HorizontalAlignmentValues.Center, false, ref a), ref a);
-        uint hdrXf = AddCellFormat(MakeCellFormat(bold, true, true, null, HorizontalAlignmentValues.Center, true, ref a), ref a);
-        uint secXf = AddCellFormat(MakeCellFormat(bold, true, false, null, null, false, ref a), ref a);
-        uint textXf = AddCellFormat(MakeCellFormat(plain, true, false, null, null, true, ref a), ref a);
-        uint centerXf = AddCellFormat(MakeCellFormat(plain, true, false, null, HorizontalAlignmentValues.Center, true, ref a), ref a);
-        uint qtyXf = AddCellFormat(MakeCellFormat(plain, true, false, numFmt, null, false, ref a), ref a);
+        uint titleXf = AddCellFormat(MakeCellFormat(title, false, false, null, HorizontalAlignmentValues.Center, false, ref counters), ref counters);
+        uint hdrXf = AddCellFormat(MakeCellFormat(bold, true, true, null, HorizontalAlignmentValues.Center, true, ref counters), ref counters);
+        uint secXf = AddCellFormat(MakeCellFormat(bold, true, false, null, null, false, ref counters), ref counters);
+        uint textXf = AddCellFormat(MakeCellFormat(plain, true, false, null, null, true, ref counters), ref counters);
+        uint centerXf = AddCellFormat(MakeCellFormat(plain, true, false, null, HorizontalAlignmentValues.Center, true, ref counters), ref counters);
+        uint qtyXf = AddCellFormat(MakeCellFormat(plain, true, false, numFmt, null, false, ref counters), ref counters);
         // Money has the same definition as Qty but gets its own index, so the two can be told
         // apart.
-        uint moneyXf = AddCellFormat(MakeCellFormat(plain, true, false, numFmt, null, false, ref a), ref a);
-        uint boldTextXf = AddCellFormat(MakeCellFormat(bold, true, false, null, null, false, ref a), ref a);
-        uint boldMoneyXf = AddCellFormat(MakeCellFormat(bold, true, false, numFmt, null, false, ref a), ref a);
+        uint moneyXf = AddCellFormat(MakeCellFormat(plain, true, false, numFmt, null, false, ref counters), ref counters);
+        uint boldTextXf = AddCellFormat(MakeCellFormat(bold, true, false, null, null, false, ref counters), ref counters);
+        uint boldMoneyXf = AddCellFormat(MakeCellFormat(bold, true, false, numFmt, null, false, ref counters), ref counters);
         var styles = new MatStyles(
             Title: titleXf, Hdr: hdrXf, Sec: secXf,
             Text: textXf, Center: centerXf, Qty: qtyXf, Money: moneyXf, BoldText: boldTextXf, BoldMoney: boldMoneyXf);
@@ -649,9 +649,9 @@ public static class OpenXmlSurgeon
                     {
                         cell.CellValue = null;
                         cell.DataType = CellValues.InlineString;
-                        var is_ = new InlineString();
-                        foreach (OpenXmlElement child in si.ChildElements) is_.Append(child.CloneNode(true));
-                        cell.InlineString = is_;
+                        var inline = new InlineString();
+                        foreach (OpenXmlElement child in si.ChildElements) inline.Append(child.CloneNode(true));
+                        cell.InlineString = inline;
                     }
                 }
                 if (cell.CellFormula != null)
@@ -709,7 +709,7 @@ public static class OpenXmlSurgeon
         bss.CellStyleFormats ??= new CellStyleFormats(new CellFormat());
         bss.CellFormats ??= new CellFormats(new CellFormat());
 
-        uint fo = (uint)bss.Fonts.Elements<Font>().Count();
+        uint fontBase = (uint)bss.Fonts.Elements<Font>().Count();
         foreach (Font f in dss.Fonts?.Elements<Font>() ?? Enumerable.Empty<Font>())
         {
             var c = (Font)f.CloneNode(true);
@@ -719,12 +719,12 @@ public static class OpenXmlSurgeon
         }
         bss.Fonts.Count = (uint)bss.Fonts.Elements<Font>().Count();
 
-        uint fi_ = (uint)bss.Fills.Elements<Fill>().Count();
+        uint fillBase = (uint)bss.Fills.Elements<Fill>().Count();
         foreach (Fill f in dss.Fills?.Elements<Fill>() ?? Enumerable.Empty<Fill>())
             bss.Fills.Append(f.CloneNode(true));
         bss.Fills.Count = (uint)bss.Fills.Elements<Fill>().Count();
 
-        uint bo = (uint)bss.Borders.Elements<Border>().Count();
+        uint borderBase = (uint)bss.Borders.Elements<Border>().Count();
         foreach (Border b in dss.Borders?.Elements<Border>() ?? Enumerable.Empty<Border>())
             bss.Borders.Append(b.CloneNode(true));
         bss.Borders.Count = (uint)bss.Borders.Elements<Border>().Count();
@@ -763,16 +763,16 @@ public static class OpenXmlSurgeon
             }
         }
 
-        uint xo = (uint)bss.CellFormats.Elements<CellFormat>().Count();
+        uint formatBase = (uint)bss.CellFormats.Elements<CellFormat>().Count();
         uint k = 0;
         foreach (CellFormat cf in dss.CellFormats?.Elements<CellFormat>() ?? Enumerable.Empty<CellFormat>())
         {
             var c = (CellFormat)cf.CloneNode(true);
             // Font, fill and border ids are shifted by the counts the base had before the donor's
             // were appended, because those were appended in the same order.
-            c.FontId = (c.FontId?.Value ?? 0) + fo;
-            c.FillId = (c.FillId?.Value ?? 0) + fi_;
-            c.BorderId = (c.BorderId?.Value ?? 0) + bo;
+            c.FontId = (c.FontId?.Value ?? 0) + fontBase;
+            c.FillId = (c.FillId?.Value ?? 0) + fillBase;
+            c.BorderId = (c.BorderId?.Value ?? 0) + borderBase;
             uint oldNum = c.NumberFormatId?.Value ?? 0;
             // Built-in number format ids have no entry in numMap and are kept as they are.
             if (numMap.TryGetValue(oldNum, out uint nn)) c.NumberFormatId = nn;
@@ -780,9 +780,9 @@ public static class OpenXmlSurgeon
             // base's first cellStyleXf.
             c.FormatId = 0;
             bss.CellFormats.Append(c);
-            // Donor cell format k lands at position xo + k. For example, with 5 base formats,
+            // Donor cell format k lands at position formatBase + k. For example, with 5 base formats,
             // donor format 2 becomes 7.
-            map[k] = xo + k;
+            map[k] = formatBase + k;
             k++;
         }
         bss.CellFormats.Count = (uint)bss.CellFormats.Elements<CellFormat>().Count();
@@ -888,9 +888,8 @@ public static class OpenXmlSurgeon
                 // A letter group that is not a real column (beyond 16384, the column XFD) is left
                 // exactly as matched.
                 if (c0 is < 1 or > 16384) return m.Value;
-                // The variable c holds the row number, not the column. For example, with dr=2 and
-                // dc=1, A1 becomes B3, $A1 becomes $A3 and A$1 becomes B$1.
-                int c = int.Parse(m.Groups[4].Value), c2 = colAbs ? c0 : c0 + dc, r2 = rowAbs ? c : c + dr;
+                // For example, with dr=2 and dc=1, A1 becomes B3, $A1 becomes $A3 and A$1 becomes B$1.
+                int r0 = int.Parse(m.Groups[4].Value), c2 = colAbs ? c0 : c0 + dc, r2 = rowAbs ? r0 : r0 + dr;
                 // A reference that would move left of column A, above row 1 or below row 1048576
                 // is kept unshifted rather than written out of range.
                 return (c2 < 1 || r2 < 1 || r2 > 1048576) ? m.Value : $"{m.Groups[1].Value}{ColName(c2)}{m.Groups[3].Value}{r2}";
@@ -1112,7 +1111,7 @@ public static class OpenXmlSurgeon
         if (wide?.Width?.Value is { } wv)
             first = wv;
 
-        var secondPage = new Dictionary<int, double>(AmountWidths);
+        var widths = new Dictionary<int, double>(AmountWidths);
         // p = -1 stands for the first page, with offset 0. The first page's amount widths already
         // come from the AmountWidths copy.
         for (int p = -1; p < periods; p++)
@@ -1127,9 +1126,9 @@ public static class OpenXmlSurgeon
             HideColumn(cols, 10 + off);
             if (off > 0)
                 foreach ((int src, double w) in AmountWidths)
-                    secondPage[src + off] = w;
+                    widths[src + off] = w;
         }
-        EnsureColumnWidths(ws, secondPage);
+        EnsureColumnWidths(ws, widths);
     }
 
     /// <summary>
@@ -1250,11 +1249,11 @@ public static class OpenXmlSurgeon
         }
         var newCell = new Cell { CellReference = addr };
         // A new cell takes the style of the nearest styled cell at or above it in its column.
-        if (colStyles is not null && colStyles.TryGetValue(col, out SortedList<uint, uint>? row_styles))
+        if (colStyles is not null && colStyles.TryGetValue(col, out SortedList<uint, uint>? rowStyles))
         {
             uint s = 0;
             bool found = false;
-            foreach ((uint sr, uint si) in row_styles)
+            foreach ((uint sr, uint si) in rowStyles)
             {
                 // The list is sorted by row, so the loop stops at the first styled row below r.
                 // The last style kept is the nearest one at or above r.
@@ -1313,17 +1312,17 @@ public static class OpenXmlSurgeon
 
     internal static string ColName(int col)
     {
-        string col_name = "";
+        string name = "";
         while (col > 0)
         {
             // The base-26 numbering has no zero digit, hence the -1. For example, 28 gives "AB",
             // 703 gives "AA" + "A" = "AAA", and 0 or less gives "".
             int rem = (col - 1) % 26;
             char nameChar = (char)('A' + rem);
-            col_name = nameChar + col_name;
+            name = nameChar + name;
             col = (col - 1) / 26;
         }
-        return col_name;
+        return name;
     }
 
     /// <summary>Minimum widths of the amount columns E, F, G, H.</summary>
@@ -1344,23 +1343,23 @@ public static class OpenXmlSurgeon
     private struct StyleCounters { public Stylesheet ss; public uint xf, border, fill; }
 
     /// <summary>Append a cell format, keep struct counters in sync</summary>
-    private static uint AddCellFormat(CellFormat cf, ref StyleCounters a)
+    private static uint AddCellFormat(CellFormat cf, ref StyleCounters counters)
     {
-        a.ss.CellFormats!.Append(cf);
-        return a.xf++;
+        counters.ss.CellFormats!.Append(cf);
+        return counters.xf++;
     }
 
     /// <summary>Builds a cell format from a font, border/fill flags, number format and alignment.</summary>
     private static CellFormat MakeCellFormat(uint font, bool bordered, bool filled, uint? numFmt, HorizontalAlignmentValues? h, bool wrap,
-        ref StyleCounters a)
+        ref StyleCounters counters)
     {
         var cf = new CellFormat
         {
             FontId = font,
             ApplyFont = true,
             FormatId = 0,
-            BorderId = bordered ? a.border : 0,
-            FillId = filled ? a.fill : 0,
+            BorderId = bordered ? counters.border : 0,
+            FillId = filled ? counters.fill : 0,
         };
         if (bordered) cf.ApplyBorder = true;
         if (filled) cf.ApplyFill = true;

@@ -220,14 +220,14 @@ public static class Periods
         if (names.All(string.IsNullOrWhiteSpace)) return;
         // The labels go on the row directly above the header, and they are skipped when the header
         // is on row 1.
-        var numberRow = hdrRow - 1;
-        if (numberRow < 1) return;
+        var labelRow = hdrRow - 1;
+        if (labelRow < 1) return;
         // One label per block on the row above the header, merged over its four columns.
         for (var k = -1; k < names.Length; k++)
         {
             var by = k < 0 ? 0 : Offset(k);
-            plan.Chrome.Add(new ChromeCell(numberRow, 5 + by, k < 0 ? SourceLabel : names[k], null, hdrRow, 5));
-            plan.ExtraMerges.Add((numberRow, 5 + by, numberRow, 8 + by));
+            plan.Chrome.Add(new ChromeCell(labelRow, 5 + by, k < 0 ? SourceLabel : names[k], null, hdrRow, 5));
+            plan.ExtraMerges.Add((labelRow, 5 + by, labelRow, 8 + by));
         }
     }
 }

@@ -25,15 +25,15 @@ public sealed class PriceIndex
     public static PriceIndex Build(IXLWorksheet rs, MaterialKeywords mat, PriceLayout? layout = null)
     {
         var index = new PriceIndex { _layout = layout ?? PriceLayout.Abc4 };
-        var L     = index._layout;
+        var cols  = index._layout;
         var last  = rs.LastRowUsed()?.RowNumber() ?? 0;
 
         var block = Block.None;
         for (var r = 1; r <= last; r++)
         {
             var no   = Cells.S(rs.Cell(r, 1));
-            var code = Cells.S(rs.Cell(r, L.Code));
-            var name = Cells.S(rs.Cell(r, L.Name));
+            var code = Cells.S(rs.Cell(r, cols.Code));
+            var name = Cells.S(rs.Cell(r, cols.Name));
 
             // «1 2 3» — заголовочный ряд, не позиция, даже если №№ совпал с порядковым.
             var header = no == "1" && Cells.S(rs.Cell(r, 2)) == "2" && Cells.S(rs.Cell(r, 3)) == "3";
@@ -42,11 +42,11 @@ public sealed class PriceIndex
             if (Cells.IsInt(no) && !header)
             {
                 // Позиция прайса: №п/п — целое, и не номерной ряд в шапке.
-                index._price[r] = Cells.Num(rs.Cell(r, L.Price)) ?? 0.0;
+                index._price[r] = Cells.Num(rs.Cell(r, cols.Price)) ?? 0.0;
                 index._cat[r]   = Categorize(block, name, mat);
                 index._block[r] = block;
-                index._unit[r]  = Units.Norm(Cells.S(rs.Cell(r, L.Unit)));
-                index._unitRaw[r]  = Cells.S(rs.Cell(r, L.Unit));
+                index._unit[r]  = Units.Norm(Cells.S(rs.Cell(r, cols.Unit)));
+                index._unitRaw[r]  = Cells.S(rs.Cell(r, cols.Unit));
                 index._code[r]  = code;
 
                 if (name.Length > 0)
@@ -66,7 +66,7 @@ public sealed class PriceIndex
             else
             {
                 // Заголовок группы ресурсов / Итого / примечание к смете
-                var row = new[] { no, code, name, Cells.S(rs.Cell(r, L.Unit)) };
+                var row = new[] { no, code, name, Cells.S(rs.Cell(r, cols.Unit)) };
                 // Every cell of a non-item row is joined and upper-cased so a section heading is
                 // found in whichever column it sits.
                 var t   = Cells.Fold(string.Join(' ', row).ToUpperInvariant());
@@ -175,10 +175,10 @@ public sealed class PriceIndex
         var hit = Units.Pick(src, unit, U, Exact);
         if (hit is null) return null;
 
-        var g1 = BlockOf(hit.Row);
+        var hitBlock = BlockOf(hit.Row);
         // A hit outside any section is reported as the wanted group, so it never shows as a group
         // mismatch.
-        var got = g1 == Block.None ? want : GroupOfBlock(g1);
+        var got = hitBlock == Block.None ? want : GroupOfBlock(hitBlock);
         var hitUnit = _unit[hit.Row];
         info = info with
         {

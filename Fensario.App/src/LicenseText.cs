@@ -26,7 +26,7 @@ public static class LicenseText
         LicenseStatus.Licensed when s.Quota is { } n => Loc.T("LicQuotaOf", s.RunsLeft, n),
         LicenseStatus.Licensed when s.Expiry is { } d => Loc.T("LicBannerUntil", d.ToString("dd.MM.yyyy"), s.DaysLeft),
         LicenseStatus.Licensed => Loc.T("LicActivePerp"),
-        LicenseStatus.TrialExpired => s.Fault != LicenseFault.None ? Fault(s.Fault) : Loc.T("LicTrialOver", 15),
+        LicenseStatus.TrialExpired => s.Fault != LicenseFault.None ? Fault(s.Fault) : Loc.T("LicTrialOver", LicenseManager.TrialRuns),
         LicenseStatus.QuotaSpent => Loc.T("LicQuotaSpent", s.Quota ?? 0),
         LicenseStatus.LicenseExpired => s.Fault == LicenseFault.KeyExpired
             ? Loc.T("LicKeyExpired", s.Expiry?.ToString("dd.MM.yyyy") ?? "")

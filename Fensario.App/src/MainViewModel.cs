@@ -189,7 +189,7 @@ public sealed class MainViewModel : ObservableObject
         // Trial budget: the gate refreshes the licence and asks for activation when it is spent.
         if (MayGenerate is { } gate && !gate())
         {
-            Status = Loc.T("LicTrialOver", 15);
+            Status = Loc.T("LicTrialOver", Fensario.Licensing.LicenseManager.TrialRuns);
             return;
         }
 

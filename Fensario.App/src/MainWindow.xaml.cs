@@ -74,10 +74,9 @@ public partial class MainWindow : Window
         System.Threading.Tasks.Task.Run(async () =>
         {
             var state = await _license.SyncAsync(AppInfo.Version).ConfigureAwait(false);
-            var fresh = state;
             // Labels belong to the UI thread, so the synced state is marshalled back before it is
             // shown.
-            Dispatcher.Invoke(() => ShowLicense(fresh));
+            Dispatcher.Invoke(() => ShowLicense(state));
         });
     }
 

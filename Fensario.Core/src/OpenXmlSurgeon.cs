@@ -286,15 +286,15 @@ public static class OpenXmlSurgeon
 
         RebuildBodyMerges(newWs, plan, sourceMerges);
 
-        // 4. Column widths
+        // 3. Column widths
         SetupColumns(newWs, plan.Periods.Length);
 
-        // 5. Dimension of used range (also covers period blocks to their right)
+        // 4. Dimension of used range (also covers period blocks to their right)
         SheetDimension? dim = newWs.GetFirstChild<SheetDimension>();
         if (dim is not null)
             dim.Reference = $"A1:{ColName(10 + (plan.Periods.Length > 0 ? Periods.Offset(plan.Periods.Length - 1) : 0))}{Math.Max(plan.LastRow, plan.BlockLast)}";
 
-        // 6. Register sheet in workbook (appended last)
+        // 5. Register sheet in workbook (appended last)
         Sheets sheets = wbp.Workbook.Sheets ?? wbp.Workbook.AppendChild(new Sheets());
         // New sheet id is one above the highest present, or 1 when there are no sheets.
         uint newSheetId = sheets.Elements<Sheet>().Select(s => s.SheetId?.Value ?? 0).DefaultIfEmpty().Max() + 1;

@@ -1,6 +1,6 @@
 namespace Fensario.Licensing;
 
-/// <summary>Decoded license data returned by <see cref="LicenseToken.TryParse"/>.</summary>
+/// <summary>Decoded license data returned by <see cref="LicenseKey.TryValidate"/>.</summary>
 /// <param name="Expiry">Calendar date the license lapses (last day on which it is still valid); <c>null</c> when the token carries no expiry.</param>
 /// <param name="Docs">Permitted document count; <c>null</c> when the token carries no usage cap.</param>
 /// <param name="Serial">Token format version.</param>

@@ -9,7 +9,7 @@ namespace Fensario.Licensing;
 /// <param name="Expiry">Date the current token lapses, for display; <c>null</c> when unlicensed or perpetual.</param>
 /// <param name="MachineKey">Short fingerprint of this PC; <c>null</c> when it can't be read.</param>
 /// <param name="Fault">
-///   <see cref="LicenseFault.Tampered"/> / <see cref="LicenseFault.Damaged"/> when a valid key was wrecked; <see cref="LicenseFault.None"/> otherwise.
+///   Why the key, the quota or the store was refused (see <see cref="LicenseFault"/>); <see cref="LicenseFault.None"/> otherwise.
 /// </param>
 /// <param name="Detail">Human-readable explanation distinguishing the faults above (unused when <paramref name="Fault"/> is None).</param>
 /// <param name="RunsLeft">Batch / mail-merge runs left in the lifetime cap.</param>

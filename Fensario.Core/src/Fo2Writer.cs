@@ -22,9 +22,8 @@ public static class Fo2Writer
         string sheetRef = MaterialsCollector.SheetRef(opt.SheetName);
 
         // Heading = the LRV's own title block, minus its blank-separator merges. The heading band is the
-        // merged run whose LAST address is the ordinal/"Цена"/"Сумма" bottom row (FirstColumn == LastColumn == 1 — the
-        // A-merge alone: no other band ends on the ordinal row); its top is the LRV's empty-separator row. Headings vary
-        // (ФО-2 / ФО-2а…), so none is inserted, styled or decontaminated.
+        // column-A merge that ends just above the ordinal row (see HeaderRow). Headings vary
+        // (ФО-2 / ФО-2а…), so none is inserted or restyled.
         int ordRow = Cells.ColumnNumberRow(lrv);
         // Without an ordinal row the block is taken to end on row 14; the body then starts two
         // rows below the block end.
